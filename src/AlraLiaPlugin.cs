@@ -18,6 +18,7 @@ using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
 using acApp = Autodesk.AutoCAD.ApplicationServices.Core.Application;
+using Exception = System.Exception;
 
 [assembly: CommandClass(typeof(AlraLia.AlraLiaPlugin))]
 [assembly: ExtensionApplication(typeof(AlraLia.AlraLiaPlugin))]

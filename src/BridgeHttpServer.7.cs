@@ -17,13 +17,12 @@ using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net.Sockets;
+using Exception = System.Exception;
 
 namespace AlraLia
 {
     internal sealed partial class BridgeHttpServer
     {
-        private static readonly object CadExecutionSync = new object();
-
         private static List<Dictionary<string, object>> NormalizeBatchBoards(Dictionary<string, object> payload)
         {
             // A missing or null "boards" key comes back as an empty list rather than an error, so
@@ -382,6 +381,11 @@ namespace AlraLia
             Code = code;
             Status = status;
             Detail = detail;
+        }
+
+        public BridgeException(string code, string message, System.Net.HttpStatusCode status, object detail = null)
+            : this(code, message, (int)status, detail)
+        {
         }
 
         public string Code { get; private set; }
