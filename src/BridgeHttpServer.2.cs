@@ -398,6 +398,38 @@ namespace AlraLia
         }
 
         /// <summary>
+        /// Fits the drawing's current view to the extents of its model space. Any failure gives
+        /// false, so the write that calls it after its commit still succeeds.
+        /// </summary>
+        private static bool TryZoomExtents(Document doc)
+        {
+            try
+            {
+                Database db = doc.Database;
+                db.UpdateExt(true);
+                // An empty drawing leaves Extmin above Extmax, and there is nothing to fit.
+                if (db.Extmin.X > db.Extmax.X || db.Extmin.Y > db.Extmax.Y)
+                {
+                    return false;
+                }
+
+                using (ViewTableRecord view = doc.Editor.GetCurrentView())
+                {
+                    view.CenterPoint = new Point2d((db.Extmin.X + db.Extmax.X) / 2.0, (db.Extmin.Y + db.Extmax.Y) / 2.0);
+                    view.Width = db.Extmax.X - db.Extmin.X;
+                    view.Height = db.Extmax.Y - db.Extmin.Y;
+                    doc.Editor.SetCurrentView(view);
+                }
+
+                return true;
+            }
+            catch
+            {
+                return false;
+            }
+        }
+
+        /// <summary>
         /// Writes each board of a batch into one document, placed left to right in rows. Every
         /// board goes through UpsertBoardInDocument with its own transaction. If one board throws,
         /// the boards already written stay committed and the exception propagates.

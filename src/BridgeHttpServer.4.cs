@@ -5,9 +5,12 @@
  * pick which drawing a request acts on. ClearSession uses those helpers to choose a drawing, then
  * erases its tagged objects. DebugSelectionTypes passes each selected entity through
  * DescribeEntity, which collects safe-read metadata and ends with DescribeParseDiagnostics, a
- * staged check of whether the entity can be imported as a closed contour.
+ * staged check of whether the entity can be imported as a closed contour. The other debug routes
+ * draw untagged test geometry for the exporters, and erase or copy a layer's or a board's objects
+ * as a user would.
  */
 using Autodesk.AutoCAD.DatabaseServices;
+using Autodesk.AutoCAD.Geometry;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -400,6 +403,312 @@ internal sealed partial class BridgeHttpServer
             ["entities"] = entities,
             ["selectionMode"] = result.Status == Autodesk.AutoCAD.EditorInput.PromptStatus.OK ? "selection" : "none",
         });
+    }
+
+    /// <summary>
+    /// Defines the block blockName, or reuses it when it exists, holding one closed width x depth
+    /// rectangle with its lower-left corner at the block origin, and inserts it untagged at origin.
+    /// </summary>
+    private Dictionary<string, object> DebugCreateBlockRect(Dictionary<string, object?> payload)
+    {
+        var doc = RequireDocument();
+        var blockName = GetString(payload, "blockName");
+        if (string.IsNullOrEmpty(blockName))
+        {
+            blockName = "WH_DEBUG_RECT";
+        }
+        var layer = DebugLayer(payload);
+        var origin = GetNumberList(payload, "origin");
+        var handles = AppendDebugEntities(doc, layer, (db, tr) =>
+        {
+            var blockTable = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
+            if (!blockTable.Has(blockName))
+            {
+                var block = new BlockTableRecord { Name = blockName };
+                blockTable.UpgradeOpen();
+                blockTable.Add(block);
+                tr.AddNewlyCreatedDBObject(block, true);
+                var rectangle = new Polyline();
+                foreach (var corner in DebugRectangleCorners(payload, 0, 0))
+                {
+                    rectangle.AddVertexAt(rectangle.NumberOfVertices, corner, 0, 0, 0);
+                }
+                rectangle.Closed = true;
+                block.AppendEntity(rectangle);
+                tr.AddNewlyCreatedDBObject(rectangle, true);
+            }
+            return new List<Entity> { new BlockReference(new Point3d(origin[0], origin[1], 0), blockTable[blockName]) };
+        });
+        return Ok(new Dictionary<string, object?>
+        {
+            ["message"] = "已创建调试块参照矩形",
+            ["document"] = Path.GetFileName(doc.Name),
+            ["blockName"] = blockName,
+            ["layer"] = layer,
+            ["handle"] = handles[0],
+        });
+    }
+
+    /// <summary>
+    /// Draws the width x depth rectangle from origin as four separate untagged lines.
+    /// </summary>
+    private Dictionary<string, object> DebugCreateLooseRectLines(Dictionary<string, object?> payload)
+    {
+        var doc = RequireDocument();
+        var layer = DebugLayer(payload);
+        var origin = GetNumberList(payload, "origin");
+        var corners = DebugRectangleCorners(payload, origin[0], origin[1]);
+        var handles = AppendDebugEntities(doc, layer, (db, tr) => Enumerable.Range(0, 4)
+            .Select(index => (Entity)new Line(
+                new Point3d(corners[index].X, corners[index].Y, 0),
+                new Point3d(corners[(index + 1) % 4].X, corners[(index + 1) % 4].Y, 0)))
+            .ToList());
+        return Ok(new Dictionary<string, object?>
+        {
+            ["message"] = "已创建调试散线矩形",
+            ["document"] = Path.GetFileName(doc.Name),
+            ["layer"] = layer,
+            ["handles"] = handles,
+        });
+    }
+
+    /// <summary>
+    /// Draws a circle of radius around center as its two untagged half arcs.
+    /// </summary>
+    private Dictionary<string, object> DebugCreateLooseTwoArcContour(Dictionary<string, object?> payload)
+    {
+        var doc = RequireDocument();
+        var layer = DebugLayer(payload);
+        var center = GetNumberList(payload, "center");
+        var radius = payload.ContainsKey("radius") ? GetDouble(payload, "radius") : 200.0;
+        var point = new Point3d(center[0], center[1], 0);
+        var handles = AppendDebugEntities(doc, layer, (db, tr) => new List<Entity>
+        {
+            new Arc(point, radius, 0, Math.PI),
+            new Arc(point, radius, Math.PI, 2 * Math.PI),
+        });
+        return Ok(new Dictionary<string, object?>
+        {
+            ["message"] = "已创建调试双圆弧轮廓",
+            ["document"] = Path.GetFileName(doc.Name),
+            ["layer"] = layer,
+            ["handles"] = handles,
+        });
+    }
+
+    /// <summary>
+    /// Erases every model-space object on layer, which is unlocked first. With no layer given,
+    /// nothing matches.
+    /// </summary>
+    private Dictionary<string, object> DebugClearLayer(Dictionary<string, object?> payload)
+    {
+        var doc = RequireDocument();
+        var layer = GetString(payload, "layer");
+        var db = doc.Database;
+        var count = 0;
+        using (var docLock = doc.LockDocument())
+        using (var tr = db.TransactionManager.StartTransaction())
+        {
+            if (!string.IsNullOrEmpty(layer))
+            {
+                SetLayerLocked(db, tr, layer, false);
+                foreach (var entity in ModelSpaceEntities(db, tr))
+                {
+                    if (string.Equals(entity.Layer, layer, StringComparison.OrdinalIgnoreCase))
+                    {
+                        entity.UpgradeOpen();
+                        entity.Erase();
+                        count++;
+                    }
+                }
+            }
+            tr.Commit();
+        }
+        return Ok(new Dictionary<string, object?>
+        {
+            ["message"] = "已清理调试图层对象",
+            ["document"] = Path.GetFileName(doc.Name),
+            ["layer"] = layer,
+            ["deletedEntities"] = count,
+        });
+    }
+
+    /// <summary>
+    /// Erases the board's tagged objects whose role is listed in roles, as a user deleting its
+    /// outline would; the work-area layer is unlocked first, as ClearSession does.
+    /// </summary>
+    private Dictionary<string, object> DebugEraseTaggedRoles(Dictionary<string, object?> payload)
+    {
+        var roles = (GetRawList(payload, "roles", "BAD_PAYLOAD") ?? new List<object>())
+            .Select(item => Convert.ToString(item, CultureInfo.InvariantCulture))
+            .ToList();
+        var count = 0;
+        var doc = ForTaggedDebugEntities(payload, roles.Contains, (db, tr, entities) =>
+        {
+            SetLayerLocked(db, tr, "WH_BOARD_WORKAREA", false);
+            foreach (var entity in entities)
+            {
+                entity.UpgradeOpen();
+                entity.Erase();
+            }
+            count = entities.Count;
+        });
+        return Ok(new Dictionary<string, object?>
+        {
+            ["message"] = "已删除调试指定角色标记对象",
+            ["document"] = Path.GetFileName(doc.Name),
+            ["boardId"] = CoerceJsonId(GetString(payload, "boardId")),
+            ["faceBoardId"] = CoerceJsonId(GetString(payload, "faceBoardId")),
+            ["roles"] = roles,
+            ["deletedTaggedEntities"] = count,
+        });
+    }
+
+    /// <summary>
+    /// Copies in place, xdata included, each of the board's tagged objects whose role equals role
+    /// (default "outer"), as a user copying an outline onto itself would.
+    /// </summary>
+    private Dictionary<string, object> DebugDuplicateTaggedRole(Dictionary<string, object?> payload)
+    {
+        var role = GetString(payload, "role");
+        if (string.IsNullOrEmpty(role))
+        {
+            role = "outer";
+        }
+        var handles = new List<object>();
+        var doc = ForTaggedDebugEntities(payload, item => item == role, (db, tr, entities) =>
+        {
+            var blockTable = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
+            var modelSpace = (BlockTableRecord)tr.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+            foreach (var entity in entities)
+            {
+                var copy = (Entity)entity.Clone();
+                modelSpace.AppendEntity(copy);
+                tr.AddNewlyCreatedDBObject(copy, true);
+                handles.Add(copy.Handle.ToString());
+            }
+        });
+        return Ok(new Dictionary<string, object?>
+        {
+            ["message"] = "已复制调试指定角色标记对象",
+            ["document"] = Path.GetFileName(doc.Name),
+            ["role"] = role,
+            ["duplicatedEntities"] = handles.Count,
+            ["handles"] = handles,
+        });
+    }
+
+    /// <summary>
+    /// Runs action, in a locked document and one transaction, on the model-space objects tagged
+    /// for the payload's boardId, faceBoardId and optional sessionId whose role passes roleMatches.
+    /// The drawing is the one FindDocumentForScope finds, else the active one, and is returned.
+    /// </summary>
+    private Autodesk.AutoCAD.ApplicationServices.Document ForTaggedDebugEntities(
+        Dictionary<string, object?> payload,
+        Func<string, bool> roleMatches,
+        Action<Database, Transaction, List<Entity>> action)
+    {
+        var boardId = GetString(payload, "boardId");
+        var faceBoardId = GetString(payload, "faceBoardId");
+        var sessionId = GetString(payload, "sessionId");
+        var doc = FindDocumentForScope(boardId, faceBoardId, sessionId) ?? RequireDocument();
+        var db = doc.Database;
+        using var docLock = doc.LockDocument();
+        using var tr = db.TransactionManager.StartTransaction();
+        var matches = ModelSpaceEntities(db, tr)
+            .Where(entity =>
+            {
+                var tag = GetXData(entity);
+                return TagMatches(tag, boardId, faceBoardId, sessionId) && roleMatches(tag.ContainsKey("role") ? tag["role"] : string.Empty);
+            })
+            .ToList();
+        action(db, tr, matches);
+        tr.Commit();
+        return doc;
+    }
+
+    /// <summary>
+    /// Appends the entities that create makes to the model space of doc on layer, created if it is
+    /// missing, in a locked document and one transaction, and returns their handles.
+    /// </summary>
+    private static List<object> AppendDebugEntities(
+        Autodesk.AutoCAD.ApplicationServices.Document doc,
+        string layer,
+        Func<Database, Transaction, List<Entity>> create)
+    {
+        var db = doc.Database;
+        using var docLock = doc.LockDocument();
+        using var tr = db.TransactionManager.StartTransaction();
+        EnsureLayer(db, tr, layer, 7);
+        var entities = create(db, tr);
+        var blockTable = (BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead);
+        var modelSpace = (BlockTableRecord)tr.GetObject(blockTable[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
+        var handles = new List<object>();
+        foreach (var entity in entities)
+        {
+            entity.Layer = layer;
+            modelSpace.AppendEntity(entity);
+            tr.AddNewlyCreatedDBObject(entity, true);
+            handles.Add(entity.Handle.ToString());
+        }
+        tr.Commit();
+        return handles;
+    }
+
+    /// <summary>
+    /// The layer the debug creators draw on; "0" when none is given.
+    /// </summary>
+    private static string DebugLayer(Dictionary<string, object?> payload)
+    {
+        var layer = GetString(payload, "layer");
+        return string.IsNullOrEmpty(layer) ? "0" : layer;
+    }
+
+    /// <summary>
+    /// The corners, counterclockwise from (x, y), of the width x depth rectangle (600 x 400 when
+    /// not given).
+    /// </summary>
+    private static Point2d[] DebugRectangleCorners(Dictionary<string, object?> payload, double x, double y)
+    {
+        var width = payload.ContainsKey("width") ? GetDouble(payload, "width") : 600.0;
+        var depth = payload.ContainsKey("depth") ? GetDouble(payload, "depth") : 400.0;
+        return new[] { new Point2d(x, y), new Point2d(x + width, y), new Point2d(x + width, y + depth), new Point2d(x, y + depth) };
+    }
+
+    /// <summary>
+    /// Explodes the entity one level and reads each child as DescribeEntity reads an entity; the
+    /// children are disposed afterwards. Null means the entity cannot be exploded.
+    /// </summary>
+    private static List<Dictionary<string, object>>? DescribeExplode(Entity entity)
+    {
+        using var objects = new DBObjectCollection();
+        try
+        {
+            entity.Explode(objects);
+        }
+        catch
+        {
+            return null;
+        }
+        var children = new List<Dictionary<string, object>>();
+        foreach (DBObject obj in objects)
+        {
+            using (obj)
+            {
+                if (obj is Entity child)
+                {
+                    children.Add(new Dictionary<string, object?>
+                    {
+                        ["objectName"] = SafeRxClassName(child) ?? child.GetType().Name,
+                        ["dotNetType"] = child.GetType().Name,
+                        ["dxfName"] = SafeDxfName(child),
+                        ["layer"] = child.Layer,
+                        ["bounds"] = SafeBounds(child),
+                    });
+                }
+            }
+        }
+        return children;
     }
 
     /// <summary>

@@ -100,6 +100,39 @@ namespace AlraLia
         }
 
         /// <summary>
+        /// The inverse of ExportEntity. A contour whose only segment is a circle becomes a Circle;
+        /// any other becomes a closed polyline with one vertex per segment at its start, where an
+        /// arc's vertex takes the bulge tan(angle / 4) of its signed sweep in degrees and a line's
+        /// takes 0. The entity is put on layer but not appended.
+        /// </summary>
+        private static Entity CreateContourEntity(Dictionary<string, object> contour, string layer)
+        {
+            List<Dictionary<string, object>> segments = GetObjectList(contour, "segments");
+            if (segments.Count == 1 && GetString(segments[0], "type") == "circle")
+            {
+                List<double> center = GetNumberList(segments[0], "center");
+                var circle = new Circle();
+                circle.Center = new Point3d(center[0], center[1], 0);
+                circle.Radius = GetDouble(segments[0], "radius");
+                circle.Layer = layer;
+                return circle;
+            }
+
+            var polyline = new Polyline();
+            for (int index = 0; index < segments.Count; index++)
+            {
+                List<double> start = GetNumberList(segments[index], "start");
+                double bulge = GetString(segments[index], "type") == "arc"
+                    ? Math.Tan(GetDouble(segments[index], "angle") * Math.PI / 180.0 / 4.0)
+                    : 0;
+                polyline.AddVertexAt(index, new Point2d(start[0], start[1]), bulge, 0, 0);
+            }
+            polyline.Closed = true;
+            polyline.Layer = layer;
+            return polyline;
+        }
+
+        /// <summary>
         /// Collects contours from an entity, descending into exploded children while depth is at
         /// most 4, so nesting is limited to five levels. Lines and arcs yield no contour here
         /// because they are handled by EntityToLooseSegments.

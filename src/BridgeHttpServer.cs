@@ -835,5 +835,16 @@ namespace AlraLia
             return NewDocument();
         }
 
+        /// <summary>
+        /// The active drawing; with none, NO_DOCUMENT 503 with the message that
+        /// MapAutoCadException gives that code, instead of creating one.
+        /// </summary>
+        private static Document RequireDocument()
+        {
+            Document active = Autodesk.AutoCAD.ApplicationServices.Core.Application.DocumentManager.MdiActiveDocument;
+            if (active != null) return active;
+
+            throw new BridgeException("NO_DOCUMENT", "AutoCAD 当前没有可用图纸，请先新建或打开一个 DWG 后重试", 503, null);
+        }
     }
 }
