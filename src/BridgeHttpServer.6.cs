@@ -163,6 +163,7 @@ namespace AlraLia
             var first = lines[0].Split(' ');
             if (first.Length < 2) return null;
             var contentLength = 0;
+            string origin = null;
             foreach (var line in lines)
             {
                 var sep = line.IndexOf(':');
@@ -172,6 +173,10 @@ namespace AlraLia
                 if (key.Equals("Content-Length", System.StringComparison.OrdinalIgnoreCase))
                 {
                     int.TryParse(value, out contentLength);
+                }
+                else if (key.Equals("Origin", System.StringComparison.OrdinalIgnoreCase))
+                {
+                    origin = value;
                 }
             }
             if (contentLength < 0) contentLength = 0;
@@ -192,8 +197,19 @@ namespace AlraLia
             {
                 Method = first[0].ToUpperInvariant(),
                 Path = first[1].Split('?')[0],
-                Body = bodyText
+                Body = bodyText,
+                Origin = origin
             };
+        }
+
+        /// <summary>
+        /// True for a page served from this machine, such as http://localhost:5173; false for any
+        /// other site and for the "null" origin of sandboxed frames and local files.
+        /// </summary>
+        private static bool IsLoopbackOrigin(string origin)
+        {
+            Uri uri;
+            return Uri.TryCreate(origin, UriKind.Absolute, out uri) && uri.IsLoopback;
         }
 
         private void WriteJson(NetworkStream stream, int status, object payload)

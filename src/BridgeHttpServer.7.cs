@@ -367,6 +367,7 @@ namespace AlraLia
         public string Method;
         public string Path;
         public string Body;
+        public string Origin;
     }
 
     internal sealed class BridgeException : Exception

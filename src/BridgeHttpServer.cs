@@ -155,6 +155,14 @@ namespace AlraLia
                     HttpRequest request = ReadRequest(stream);
                     // A null request ends the connection without writing any response.
                     if (request == null) return;
+                    // Browsers name the page's site in Origin, so a web page from elsewhere can
+                    // neither call the bridge nor read its answers; clients that are not browsers
+                    // send no Origin.
+                    if (request.Origin != null && !IsLoopbackOrigin(request.Origin))
+                    {
+                        WriteJson(stream, 403, Error("FORBIDDEN_ORIGIN", "Origin is not allowed: " + request.Origin, null));
+                        return;
+                    }
                     // OPTIONS on any path gets an empty success body, without routing or touching
                     // the drawing.
                     if (request.Method == "OPTIONS")

@@ -92,9 +92,13 @@ namespace AlraLia.Tests
             return writer.ToString();
         }
 
-        public HttpResponseMessage Send(HttpMethod method, string path, string body = null)
+        public HttpResponseMessage Send(HttpMethod method, string path, string body = null, string origin = null)
         {
             var request = new HttpRequestMessage(method, "http://127.0.0.1:" + Port + path);
+            if (origin != null)
+            {
+                request.Headers.Add("Origin", origin);
+            }
             if (body != null)
             {
                 request.Content = new StringContent(body, Encoding.UTF8, "application/json");

@@ -27,6 +27,12 @@ namespace AlraLia.Tests
                 Assert.Equal("{\"ok\":true}", Bridge.Text(options));
                 Assert.Equal("*", options.Headers.GetValues("Access-Control-Allow-Origin").Single());
                 Assert.Equal("GET, POST, OPTIONS", options.Headers.GetValues("Access-Control-Allow-Methods").Single());
+                // A page from another site may neither call the bridge nor ask to; one served
+                // from this machine may.
+                string board = JsonSerializer.Serialize(Bridge.Board(1, 1, 600, 400));
+                Assert.Equal(403, (int)bridge.Send(HttpMethod.Post, "/boards/upsert", board, "http://example.com").StatusCode);
+                Assert.Equal(403, (int)bridge.Send(HttpMethod.Options, "/boards/upsert", null, "null").StatusCode);
+                Assert.Equal(200, (int)bridge.Send(HttpMethod.Get, "/health", null, "http://localhost:5173").StatusCode);
 
                 JsonElement health = bridge.Get("/health");
                 Assert.Equal("running", health.GetProperty("bridge").GetString());
