@@ -465,6 +465,9 @@ namespace AlraLia
             T result = default(T);
             System.Exception error = null;
             EventHandler idleHandler = null;
+            // 1 once the handler has started the action, 2 once the waiter has given up on it;
+            // whichever comes first wins, so a started action is always waited for.
+            int claimed = 0;
             try
             {
                 using (ManualResetEventSlim done = new ManualResetEventSlim(false))
@@ -473,6 +476,7 @@ namespace AlraLia
                     // firing; unsubscribe errors are ignored.
                     idleHandler = delegate(object sender, EventArgs args)
                     {
+                        if (Interlocked.CompareExchange(ref claimed, 1, 0) != 0) return;
                         try
                         {
                             Autodesk.AutoCAD.ApplicationServices.Core.Application.Idle -= idleHandler;
@@ -513,8 +517,9 @@ namespace AlraLia
                         throw new BridgeException("CAD_BUSY", "AutoCAD application context is not ready", 503, ex.Message);
                     }
 
-                    // If Idle has not run the handler within timeoutSeconds, the handler is
-                    // removed and the caller gets CAD_BUSY.
+                    // If Idle has not started the handler within timeoutSeconds, the handler is
+                    // removed and the caller gets CAD_BUSY. An action that has started, such as a
+                    // slow selection, keeps the lock and is waited for to the end.
                     if (!done.Wait(TimeSpan.FromSeconds(timeoutSeconds)))
                     {
                         try
@@ -524,7 +529,11 @@ namespace AlraLia
                         catch
                         {
                         }
-                        throw new BridgeException("CAD_BUSY", "AutoCAD is busy or waiting for input. Bridge request was not run in command context.", 503, null);
+                        if (Interlocked.CompareExchange(ref claimed, 2, 0) == 0)
+                        {
+                            throw new BridgeException("CAD_BUSY", "AutoCAD is busy or waiting for input. Bridge request was not run in command context.", 503, null);
+                        }
+                        done.Wait();
                     }
                 }
 

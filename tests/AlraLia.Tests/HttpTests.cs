@@ -1,5 +1,7 @@
+using System;
 using System.Linq;
 using System.Net.Http;
+using System.Reflection;
 using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
@@ -121,6 +123,18 @@ namespace AlraLia.Tests
                 {
                     Editor.SelectionPrompt = null;
                 }
+
+                // An action that the host has started is waited for past the deadline, and its
+                // result is returned.
+                MethodInfo execute = typeof(BridgeHttpServer).GetMethods(BindingFlags.NonPublic | BindingFlags.Instance)
+                    .Single(method => method.Name == "ExecuteInCadContext" && method.GetParameters().Length == 2)
+                    .MakeGenericMethod(typeof(int));
+                Func<int> slow = () =>
+                {
+                    Thread.Sleep(1500);
+                    return 7;
+                };
+                Assert.Equal(7, execute.Invoke(bridge.Server, new object[] { slow, 1 }));
 
                 Application.SetSystemVariable("CMDACTIVE", 1);
                 try
