@@ -842,10 +842,11 @@ namespace AlraLia
             List<ContourRecord> records,
             List<string> ignored)
         {
-            // A record counts here only when one of the two keys is absent. A key that is present
-            // but empty does not qualify.
+            // A record counts here when one of the two keys is absent or empty, the records that
+            // the tagged pass leaves.
             List<ExportContour> unassigned = records
-                .Where(record => !record.Tag.ContainsKey("boardId") || !record.Tag.ContainsKey("faceBoardId"))
+                .Where(record => !record.Tag.ContainsKey("boardId") || !record.Tag.ContainsKey("faceBoardId")
+                    || string.IsNullOrEmpty(record.Tag["boardId"]) || string.IsNullOrEmpty(record.Tag["faceBoardId"]))
                 .Select(record => record.Contour)
                 .ToList();
             foreach (List<ExportContour> candidates in GroupUntaggedContoursForBatch(unassigned))
