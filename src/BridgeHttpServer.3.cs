@@ -582,9 +582,9 @@ namespace AlraLia
                 contours = CollectContoursFromSelection(selection, tr, ignored);
                 tr.Commit();
             }
-            // The first failure has no detail because nothing was ignored by deduplication yet.
-            // The second carries ignored, which explains the removed duplicates.
-            if (contours.Count == 0) throw new BridgeException("NO_VALID_CONTOUR", "No valid closed contour", 400, null);
+            // The first failure carries ignored, which explains the skipped and unsupported
+            // objects. The second also explains the removed duplicates.
+            if (contours.Count == 0) throw new BridgeException("NO_VALID_CONTOUR", "No valid closed contour", 400, ignored);
             contours = DeduplicateContours(contours, ignored);
             if (contours.Count == 0) throw new BridgeException("NO_VALID_CONTOUR", "No valid closed contour", 400, ignored);
             var outer = contours.OrderByDescending(c => c.Area).First();
@@ -598,7 +598,7 @@ namespace AlraLia
             {
                 { "message", "已读取 CAD 当前选中轮廓" },
                 { "payload", new Dictionary<string, object> { { "schema", Schema }, { "source", "cad-selection" }, { "units", "mm" }, { "width", Round(outer.MaxX - outer.MinX) }, { "depth", Round(outer.MaxY - outer.MinY) }, { "outer", outerJson }, { "inners", inners }, { "meta", new Dictionary<string, object> { { "ignoredErrors", ignored } } } } },
-                { "selectedCount", contours.Count }
+                { "selectedCount", selection.Value.Count }
             });
         }
 
