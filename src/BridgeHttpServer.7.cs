@@ -469,9 +469,10 @@ namespace AlraLia
 
         /// <summary>
         /// Each segment must have "type". Circles need "center" and "radius", and other segments
-        /// need "start" and "end", otherwise the indexer throws. Arc centers are included in the
-        /// extents. For example, a circle at (5, 5) with radius 2 adds (3, 3) and (7, 7), giving an
-        /// area of 16.
+        /// need "start" and "end", otherwise the indexer throws. An arc with an "angle" adds the
+        /// points where it is furthest left, right, down or up, so a semicircle from (0, 0) to
+        /// (10, 0) with angle 180 reaches down to (5, -5). For example, a circle at (5, 5) with
+        /// radius 2 adds (3, 3) and (7, 7), giving an area of 16.
         /// </summary>
         public ExportContour(List<Dictionary<string, object>> segments)
         {
@@ -493,7 +494,8 @@ namespace AlraLia
                 {
                     AddPoint(points, segment, "start");
                     AddPoint(points, segment, "end");
-                    if (segment.ContainsKey("center")) AddPoint(points, segment, "center");
+                    if (type == "arc" && segment.ContainsKey("angle")) AddArcExtremes(points, segment);
+                    else if (segment.ContainsKey("center")) AddPoint(points, segment, "center");
                 }
             }
             // With no segments the list of points is empty and Min throws, so the constructor
@@ -539,6 +541,31 @@ namespace AlraLia
             var raw = segment[key];
             var values = ReadPoint(raw);
             points.Add(new[] { values[0], values[1] });
+        }
+
+        /// <summary>
+        /// The sweep runs from start by the signed angle in degrees, counterclockwise when
+        /// positive. Without a center, the center lies on the chord's perpendicular bisector, to
+        /// the left of the chord for a counterclockwise sweep under 180 degrees.
+        /// </summary>
+        private static void AddArcExtremes(List<double[]> points, Dictionary<string, object> segment)
+        {
+            var start = ReadPoint(segment["start"]);
+            var end = ReadPoint(segment["end"]);
+            var sweep = Convert.ToDouble(segment["angle"], CultureInfo.InvariantCulture) * Math.PI / 180.0;
+            if (sweep == 0) return;
+            var offset = 0.5 / Math.Tan(sweep / 2);
+            var center = segment.ContainsKey("center")
+                ? ReadPoint(segment["center"])
+                : new List<double> { (start[0] + end[0]) / 2 - (end[1] - start[1]) * offset, (start[1] + end[1]) / 2 + (end[0] - start[0]) * offset };
+            var radius = Math.Sqrt(Math.Pow(start[0] - center[0], 2) + Math.Pow(start[1] - center[1], 2));
+            var from = Math.Atan2(start[1] - center[1], start[0] - center[0]);
+            for (var quarter = 0; quarter < 4; quarter++)
+            {
+                var direction = quarter * Math.PI / 2;
+                var turn = ((direction - from) * Math.Sign(sweep) % (2 * Math.PI) + 2 * Math.PI) % (2 * Math.PI);
+                if (turn <= Math.Abs(sweep)) points.Add(new[] { center[0] + radius * Math.Cos(direction), center[1] + radius * Math.Sin(direction) });
+            }
         }
 
         /// <summary>

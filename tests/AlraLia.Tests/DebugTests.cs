@@ -34,7 +34,7 @@ namespace AlraLia.Tests
                 bridge.Post("/debug/create-loose-two-arc-contour", new { center = new[] { 1000, 0 }, radius = 50 });
                 JsonElement fromArcs = bridge.Post("/boards/export-selected", new { selectAllForDebug = true }).GetProperty("payload");
                 Assert.Equal(
-                    "[{\"type\":\"arc\",\"start\":[100,0],\"end\":[0,0],\"center\":[50,0],\"angle\":180},{\"type\":\"arc\",\"start\":[0,0],\"end\":[100,0],\"center\":[50,0],\"angle\":180}]",
+                    "[{\"type\":\"arc\",\"start\":[100,50],\"end\":[0,50],\"center\":[50,50],\"angle\":180},{\"type\":\"arc\",\"start\":[0,50],\"end\":[100,50],\"center\":[50,50],\"angle\":180}]",
                     fromArcs.GetProperty("outer").GetProperty("segments").GetRawText());
             }
         }
