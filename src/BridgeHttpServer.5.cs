@@ -542,7 +542,7 @@ namespace AlraLia
         /// (2·tan(θ/2)) along the left normal (-dy, dx). For a sweep larger than 180° the tangent
         /// is negative, so the center moves to the right side of the chord.
         /// </summary>
-        private static Point2d ArcCenterFromBulge(Point2d start, Point2d end, double bulge)
+        internal static Point2d ArcCenterFromBulge(Point2d start, Point2d end, double bulge)
         {
             double chord = start.GetDistanceTo(end);
             double theta = 4.0 * Math.Atan(bulge);

@@ -545,26 +545,33 @@ namespace AlraLia
 
         /// <summary>
         /// The sweep runs from start by the signed angle in degrees, counterclockwise when
-        /// positive. Without a center, the center lies on the chord's perpendicular bisector, to
-        /// the left of the chord for a counterclockwise sweep under 180 degrees.
+        /// positive. Without a center, ArcCenterFromBulge finds it from the chord and the sweep.
         /// </summary>
         private static void AddArcExtremes(List<double[]> points, Dictionary<string, object> segment)
         {
-            var start = ReadPoint(segment["start"]);
-            var end = ReadPoint(segment["end"]);
             var sweep = Convert.ToDouble(segment["angle"], CultureInfo.InvariantCulture) * Math.PI / 180.0;
             if (sweep == 0) return;
-            var offset = 0.5 / Math.Tan(sweep / 2);
-            var center = segment.ContainsKey("center")
-                ? ReadPoint(segment["center"])
-                : new List<double> { (start[0] + end[0]) / 2 - (end[1] - start[1]) * offset, (start[1] + end[1]) / 2 + (end[0] - start[0]) * offset };
-            var radius = Math.Sqrt(Math.Pow(start[0] - center[0], 2) + Math.Pow(start[1] - center[1], 2));
-            var from = Math.Atan2(start[1] - center[1], start[0] - center[0]);
+            var start = ReadPoint(segment["start"]);
+            var end = ReadPoint(segment["end"]);
+            var from = new Point2d(start[0], start[1]);
+            var to = new Point2d(end[0], end[1]);
+            var center = from;
+            if (segment.ContainsKey("center"))
+            {
+                var given = ReadPoint(segment["center"]);
+                center = new Point2d(given[0], given[1]);
+            }
+            else if (from.GetDistanceTo(to) > 0)
+            {
+                center = BridgeHttpServer.ArcCenterFromBulge(from, to, Math.Tan(sweep / 4));
+            }
+            var radius = from.GetDistanceTo(center);
+            var startAngle = Math.Atan2(from.Y - center.Y, from.X - center.X);
             for (var quarter = 0; quarter < 4; quarter++)
             {
                 var direction = quarter * Math.PI / 2;
-                var turn = ((direction - from) * Math.Sign(sweep) % (2 * Math.PI) + 2 * Math.PI) % (2 * Math.PI);
-                if (turn <= Math.Abs(sweep)) points.Add(new[] { center[0] + radius * Math.Cos(direction), center[1] + radius * Math.Sin(direction) });
+                var turn = ((direction - startAngle) * Math.Sign(sweep) % (2 * Math.PI) + 2 * Math.PI) % (2 * Math.PI);
+                if (turn <= Math.Abs(sweep)) points.Add(new[] { center.X + radius * Math.Cos(direction), center.Y + radius * Math.Sin(direction) });
             }
         }
 
