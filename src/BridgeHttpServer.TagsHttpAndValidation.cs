@@ -1,3 +1,9 @@
+/*
+ * Finds and erases a board's or a session's tagged entities and reads their XData tags, reads
+ * HTTP requests and writes JSON and HTML replies, builds board payloads from contour records with
+ * duplicates dropped, derives the contour signatures that serve as hashes, and validates incoming
+ * board payloads.
+ */
 using System;
 using System.Collections.Generic;
 using System.Globalization;
