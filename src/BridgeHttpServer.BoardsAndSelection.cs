@@ -322,15 +322,15 @@ namespace AlraLia
                 modelSpace.AppendEntity(outerEntity);
                 tr.AddNewlyCreatedDBObject(outerEntity, true);
 
-                int daoCount = 0;
+                int innerCount = 0;
                 // innerCount in the response is the number of entities created here.
                 foreach (Dictionary<string, object> inner in GetObjectList(payload, "inners"))
                 {
-                    Entity daoEntity = CreateContourEntity(inner, "WH_BOARD_INNER");
-                    TagEntity(daoEntity, baseTag, "inner:" + daoCount);
-                    modelSpace.AppendEntity(daoEntity);
-                    tr.AddNewlyCreatedDBObject(daoEntity, true);
-                    daoCount += 1;
+                    Entity innerEntity = CreateContourEntity(inner, "WH_BOARD_INNER");
+                    TagEntity(innerEntity, baseTag, "inner:" + innerCount);
+                    modelSpace.AppendEntity(innerEntity);
+                    tr.AddNewlyCreatedDBObject(innerEntity, true);
+                    innerCount += 1;
                 }
 
                 // The mark is placed using the bounds returned by the work-area step, so the work
@@ -353,7 +353,7 @@ namespace AlraLia
                     { "boardId", payload.ContainsKey("boardId") ? payload["boardId"] : CoerceJsonId(boardId) },
                     { "faceBoardId", payload.ContainsKey("faceBoardId") ? payload["faceBoardId"] : CoerceJsonId(faceBoardId) },
                     { "outerSegments", GetObjectList(outer, "segments").Count },
-                    { "innerCount", daoCount },
+                    { "innerCount", innerCount },
                     { "document", Path.GetFileName(doc.Name) },
                     { "sessionId", sessionId },
                     { "zoomExtents", zoomExtents },
@@ -383,9 +383,9 @@ namespace AlraLia
                     var lt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
                     if (lt.Has("WH_BOARD_WORKAREA"))
                     {
-                        LayerTableRecord wa = (LayerTableRecord)tr.GetObject(lt["WH_BOARD_WORKAREA"], OpenMode.ForWrite);
-                        wa.IsLocked = false;
-                        wa.IsPlottable = false;
+                        LayerTableRecord workareaLayer = (LayerTableRecord)tr.GetObject(lt["WH_BOARD_WORKAREA"], OpenMode.ForWrite);
+                        workareaLayer.IsLocked = false;
+                        workareaLayer.IsPlottable = false;
                     }
 
                     tr.Commit();

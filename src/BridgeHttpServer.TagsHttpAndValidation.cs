@@ -322,14 +322,14 @@ namespace AlraLia
         }
         private static Dictionary<string, object> Error(string code, string message, object detail)
         {
-            var da = new Dictionary<string, object>
+            var error = new Dictionary<string, object>
             {
                 { "ok", false },
                 { "code", code },
                 { "message", message }
             };
-            if (detail != null) da["detail"] = detail;
-            return da;
+            if (detail != null) error["detail"] = detail;
+            return error;
         }
 
         private static Dictionary<string, object> BuildPayloadFromContours(
