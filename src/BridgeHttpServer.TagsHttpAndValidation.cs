@@ -136,7 +136,7 @@ namespace AlraLia
             if (buf == null) return result;
             foreach (var value in buf.AsArray())
             {
-                if (value.TypeCode == 1000 && value.Value != null)
+                if (value.TypeCode == (int)Autodesk.AutoCAD.DatabaseServices.DxfCode.ExtendedDataAsciiString && value.Value != null)
                 {
                     var text = Convert.ToString(value.Value, CultureInfo.InvariantCulture);
                     var idx = text.IndexOf('=');
