@@ -393,7 +393,7 @@ namespace AlraLia
             }
             catch
             {
-                // 图纸未打开或只读时交给后续 UpsertBoardInDocument 统一报错
+                // A drawing that is not open or is read-only is left for UpsertBoardInDocument to report.
             }
         }
 

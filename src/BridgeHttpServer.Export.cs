@@ -98,8 +98,8 @@ namespace AlraLia
             {
                 _lastPayloadByTag[TagKey(boardId, faceId, sessionId)] = snapshot;
             }
-            // The scope cache is refreshed only on request. Every call shown here passes false, so
-            // only the payload cache changes here.
+            // The scope cache is refreshed only on request: a board write passes true, and the
+            // exports pass false, so they change only the payload cache.
             if (!updateScope) return;
             try
             {
