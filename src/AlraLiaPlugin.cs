@@ -247,8 +247,7 @@ namespace AlraLia
             // The deep copy is made by a JSON round trip, so nested values come back as
             // ConvertJsonElement types, for example an int value becomes a long.
             var json = JsonSerializer.SerializeToElement(source, Options);
-            var clone = ConvertJsonElement(json) as Dictionary<string, object>;
-            return clone;
+            return ConvertJsonElement(json) as Dictionary<string, object>;
         }
 
         private static object ConvertJsonElement(JsonElement element)

@@ -348,8 +348,7 @@ namespace AlraLia
                 scope = cachedScope;
             }
             if (scope == null) return null;
-            var expand = ExpandedScopeMargin(scope, cachedPayload);
-            return scope.Expanded(expand);
+            return scope.Expanded(ExpandedScopeMargin(scope, cachedPayload));
         }
 
         /// <summary>
@@ -551,7 +550,7 @@ namespace AlraLia
         private Dictionary<string, object> ExportSelectionWithXData(Document doc, PromptSelectionResult selection)
         {
             var ignored = new List<string>();
-            var records = new List<ContourRecord>();
+            List<ContourRecord> records;
             using (var tr = doc.Database.TransactionManager.StartTransaction())
             {
                 records = CollectContourRecordsFromSelection(selection, tr, ignored);
@@ -575,7 +574,7 @@ namespace AlraLia
         /// </summary>
         private Dictionary<string, object> ExportSelection(Document doc, PromptSelectionResult selection)
         {
-            var contours = new List<ExportContour>();
+            List<ExportContour> contours;
             var ignored = new List<string>();
             using (var tr = doc.Database.TransactionManager.StartTransaction())
             {
@@ -653,15 +652,14 @@ namespace AlraLia
         {
             var doc = RequireDocument();
             var sessions = DocumentSessions(doc);
-            var payload = new Dictionary<string, object>
+            return Ok(new Dictionary<string, object>
             {
                 { "schema", "wh.board-session.v1" },
                 { "document", Path.GetFileName(doc.Name) },
                 { "sessionCount", sessions.Count },
                 { "sessions", sessions },
                 { "activeSession", sessions.Count > 0 ? sessions[0] : null }
-            };
-            return Ok(payload);
+            });
         }
     }
 }

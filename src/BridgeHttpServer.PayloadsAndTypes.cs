@@ -538,8 +538,7 @@ namespace AlraLia
         /// </summary>
         private static void AddPoint(List<double[]> points, Dictionary<string, object> segment, string key)
         {
-            var raw = segment[key];
-            var values = ReadPoint(raw);
+            var values = ReadPoint(segment[key]);
             points.Add(new[] { values[0], values[1] });
         }
 
