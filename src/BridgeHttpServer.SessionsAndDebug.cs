@@ -796,13 +796,13 @@ internal sealed partial class BridgeHttpServer
         {
             if (!explodeSkipped)
             {
-            var contoursFromExplode = ExportEntityContours(entity, 0);
-            diagnostics["contourCount"] = contoursFromExplode.Count;
-            if (contoursFromExplode.Count > 0)
-            {
-                diagnostics["canImportAsContour"] = true;
-                diagnostics["reason"] ??= "contour-after-explode";
-            }
+                var contoursFromExplode = ExportEntityContours(entity, 0);
+                diagnostics["contourCount"] = contoursFromExplode.Count;
+                if (contoursFromExplode.Count > 0)
+                {
+                    diagnostics["canImportAsContour"] = true;
+                    diagnostics["reason"] ??= "contour-after-explode";
+                }
             }
         }
         catch (Exception ex)
@@ -813,21 +813,21 @@ internal sealed partial class BridgeHttpServer
         {
             if (!explodeSkipped)
             {
-            var looseSegments = EntityToLooseSegments(entity, 0);
-            diagnostics["looseSegmentCount"] = looseSegments.Count;
-            if (looseSegments.Count > 0)
-            {
-                // Loose segments count as importable only after AssembleLooseSegments joins them
-                // into at least one contour. Problems found during assembly are added to
-                // ignoredErrors.
-                var assembled = AssembleLooseSegments(looseSegments, ignoredErrors);
-                diagnostics["assembledContourCount"] = assembled.Count;
-                if (assembled.Count > 0)
+                var looseSegments = EntityToLooseSegments(entity, 0);
+                diagnostics["looseSegmentCount"] = looseSegments.Count;
+                if (looseSegments.Count > 0)
                 {
-                    diagnostics["canImportAsContour"] = true;
-                    diagnostics["reason"] ??= "loose-segment-assembly";
+                    // Loose segments count as importable only after AssembleLooseSegments joins
+                    // them into at least one contour. Problems found during assembly are added to
+                    // ignoredErrors.
+                    var assembled = AssembleLooseSegments(looseSegments, ignoredErrors);
+                    diagnostics["assembledContourCount"] = assembled.Count;
+                    if (assembled.Count > 0)
+                    {
+                        diagnostics["canImportAsContour"] = true;
+                        diagnostics["reason"] ??= "loose-segment-assembly";
+                    }
                 }
-            }
             }
         }
         catch (Exception ex)
