@@ -393,7 +393,7 @@ namespace AlraLia
             }
             catch
             {
-                // A drawing that is not open or is read-only is left for UpsertBoardInDocument to report.
+                // An unopened or read-only drawing is left for UpsertBoardInDocument to report.
             }
         }
 
